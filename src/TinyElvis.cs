@@ -149,8 +149,9 @@ public partial class MainWindow : Window
         }
         if (dragging)
         {
-            Point sp = PointToScreen(p);
-            // The window moves so the point first grabbed stays under the cursor.
+            // PointToScreen gives device pixels, so the point is brought back to DIPs, the unit of
+            // Left and Top, and the window moves so the point first grabbed stays under the cursor.
+            Point sp = PresentationSource.FromVisual(this).CompositionTarget.TransformFromDevice.Transform(PointToScreen(p));
             Left = sp.X - down.X; Top = sp.Y - down.Y;
         }
     }
