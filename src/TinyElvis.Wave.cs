@@ -21,7 +21,7 @@ public partial class MainWindow
             if (fmt is null)
                 fmt = chunks.Fmt;
             else if (!fmt.AsSpan().SequenceEqual(chunks.Fmt))
-                throw new InvalidDataException("WAV format mismatch: " + (Path.GetFileName(file) ?? string.Empty));
+                throw new InvalidDataException("WAV format mismatch: " + Path.GetFileName(file));
 
             data.Write(chunks.Data, 0, chunks.Data.Length);
         }
@@ -69,12 +69,12 @@ public partial class MainWindow
         using BinaryReader reader = new(fs, System.Text.Encoding.ASCII, leaveOpen: true);
 
         if (new string(reader.ReadChars(4)) != "RIFF")
-            throw new InvalidDataException("Not a RIFF WAV: " + (Path.GetFileName(file) ?? string.Empty));
+            throw new InvalidDataException("Not a RIFF WAV: " + Path.GetFileName(file));
 
         reader.ReadUInt32();
 
         if (new string(reader.ReadChars(4)) != "WAVE")
-            throw new InvalidDataException("Not a WAVE file: " + (Path.GetFileName(file) ?? string.Empty));
+            throw new InvalidDataException("Not a WAVE file: " + Path.GetFileName(file));
 
         byte[]? foundFmt = null;
         byte[]? foundData = null;
@@ -87,7 +87,7 @@ public partial class MainWindow
             // checked, so the size < 0 test can never be true after it.
             int size = checked((int)reader.ReadUInt32());
             if (size < 0 || fs.Position + size > fs.Length)
-                throw new InvalidDataException("Invalid WAV chunk in " + (Path.GetFileName(file) ?? string.Empty));
+                throw new InvalidDataException("Invalid WAV chunk in " + Path.GetFileName(file));
 
             byte[] payload = reader.ReadBytes(size);
             // The pad byte is skipped only when present, which tolerates files that end right
@@ -102,12 +102,12 @@ public partial class MainWindow
         }
 
         if (foundFmt is null || foundData is null)
-            throw new InvalidDataException("Missing WAV format/data chunk: " + (Path.GetFileName(file) ?? string.Empty));
+            throw new InvalidDataException("Missing WAV format/data chunk: " + Path.GetFileName(file));
 
         // Format tag 1 means integer PCM. At least 16 bytes are needed to hold the standard PCM
         // fmt fields.
         if (foundFmt.Length < 16 || BitConverter.ToUInt16(foundFmt, 0) != 1)
-            throw new InvalidDataException("Only PCM WAV fragments are supported: " + (Path.GetFileName(file) ?? string.Empty));
+            throw new InvalidDataException("Only PCM WAV fragments are supported: " + Path.GetFileName(file));
 
         return (foundFmt, foundData);
     }

@@ -194,10 +194,10 @@ public partial class MainWindow : Window
         // This lists every WAV in the audio folder, including files with no name mapping. A
         // missing folder gives an empty submenu.
         foreach (string rawFile in Directory.Exists(audioDir)
-                 ? Directory.GetFiles(audioDir, "*.wav").OrderBy(f => Path.GetFileName(f) ?? string.Empty, StringComparer.OrdinalIgnoreCase).ToArray()
+                 ? Directory.GetFiles(audioDir, "*.wav").OrderBy(f => Path.GetFileName(f), StringComparer.OrdinalIgnoreCase).ToArray()
                  : Array.Empty<string>())
         {
-            Add(rawMenu, Path.GetFileName(rawFile) ?? string.Empty ?? rawFile, async (_, _) => await PlayRawClip(rawFile));
+            Add(rawMenu, Path.GetFileName(rawFile), async (_, _) => await PlayRawClip(rawFile));
         }
         m.Items.Add(rawMenu);
         Add(m, "Play WAV File…", async (_, _) => await PlayExternal());
@@ -375,7 +375,7 @@ public partial class MainWindow : Window
     {
         if (!File.Exists(file))
         {
-            MessageBox.Show("Missing fragment: " + (Path.GetFileName(file) ?? string.Empty), "Tiny Elvis Audio");
+            MessageBox.Show("Missing fragment: " + Path.GetFileName(file), "Tiny Elvis Audio");
             return;
         }
         try
